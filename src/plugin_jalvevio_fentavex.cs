@@ -36,6 +36,11 @@ namespace plugins
             homologacao = "https://enfs-hom.jalvevio.com.br/fentavex/servlet";
         }
 
+        public plugin_jalvevio_fentavex()
+        {
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
+        }
+
         private static bool ValidaCertificado(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
             nfsecomum.Log.WriteLine("Validando certificado: " + certificate.GetName());
