@@ -296,11 +296,12 @@ namespace plugins
                 codverificacao = xmlPrefeitura.GetElementsByTagName("CodigoVerificacao", "*");
 				identificacaorps = xmlPrefeitura.GetElementsByTagName("IdentificacaoRps","*");
 				
-				// After the loop, paaux holds the first child of the last IdentificacaoRps in the
-				// reply. With no IdentificacaoRps it stays "".
+				// paaux holds the first child of the first IdentificacaoRps in the reply, the RPS of
+				// the first invoice reported below. With no IdentificacaoRps it stays "".
 				foreach(XmlNode rps in identificacaorps)
 				{
 					paaux = rps.ChildNodes.Item(0).InnerText;
+					break;
 				}
                 string mensagemretorno = "";
                 string situacao = "";

@@ -53,12 +53,11 @@ namespace tests
             return xml.Descendants(NFSE + nome).First().Value;
         }
 
-        private XElement Envia(string ambiente, X509Certificate2 certificado, string prestador = PRESTADOR, int quantidade = 2)
+        private XElement Envia(string ambiente, X509Certificate2 certificado, string prestador = PRESTADOR)
         {
             nfsetipos.BeltaroEnviarLoteRpsEnvio envio = PluginTests.Le<nfsetipos.BeltaroEnviarLoteRpsEnvio>("enviar.xml");
             envio.Ambiente = ambiente;
             envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item = prestador;
-            envio.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps = quantidade;
             foreach (nfsetipos.tcDeclaracaoPrestacaoServico rps in envio.EnviarLoteRpsEnvio.LoteRps.ListaRps)
             {
                 rps.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item = prestador;
@@ -117,7 +116,7 @@ namespace tests
         [Fact]
         public void ConsultarLoteRps_protocolo_conhecido_e_desconhecido()
         {
-            Envia("h", null, PRESTADOR, 1);
+            Envia("h", null);
             nfsetipos.BeltaroConsultarLoteRpsEnvio envio = PluginTests.Le<nfsetipos.BeltaroConsultarLoteRpsEnvio>("consultarlote.xml");
             string resposta = "";
             plugin.BeltaroConsultarLoteRps(envio, url, null, ref resposta);
