@@ -70,11 +70,11 @@ namespace tests
                 + "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico>"
                 + "<Rps><IdentificacaoRps><Numero>101</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>2026-12-10</DataEmissao><Status>1</Status></Rps>"
                 + "<Competencia>2026-12-01</Competencia>"
-                + "<Servico><Valores><ValorServicos>1500.00</ValorServicos></Valores><IssRetido>2</IssRetido><ItemListaServico>01.07</ItemListaServico>"
+                + "<Servico><Valores><ValorServicos>1500.00</ValorServicos><ValorPis>5.33</ValorPis><ValorIr>12.31</ValorIr></Valores><IssRetido>2</IssRetido><ItemListaServico>01.07</ItemListaServico>"
                 + "<Discriminacao>Suporte</Discriminacao><CodigoMunicipio>4204202</CodigoMunicipio><ExigibilidadeISS>1</ExigibilidadeISS></Servico>"
                 + "<Prestador><CpfCnpj><Cnpj>11222333000181</Cnpj></CpfCnpj><InscricaoMunicipal>123456</InscricaoMunicipal></Prestador>"
                 + "<TomadorServico><IdentificacaoTomador><CpfCnpj><Cpf>12345678909</Cpf></CpfCnpj></IdentificacaoTomador><RazaoSocial>Maria</RazaoSocial>"
-                + "<Endereco><CodigoMunicipio>4106902</CodigoMunicipio><Uf>PR</Uf><Cep>80000000</Cep></Endereco><Contato><Email>maria@exemplo.com.br</Email></Contato></TomadorServico>"
+                + "<Endereco><CodigoMunicipio>4106902</CodigoMunicipio><Uf>PR</Uf><Cep>80000000</Cep></Endereco><Contato><Telefone>4933001122</Telefone><Email>maria@exemplo.com.br</Email></Contato></TomadorServico>"
                 + "<OptanteSimplesNacional>1</OptanteSimplesNacional><IncentivoFiscal>2</IncentivoFiscal>"
                 + "</InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarNfseFaixaResposta>"));
 
@@ -82,7 +82,7 @@ namespace tests
             Assert.Equal("7", nota.Numero);
             Assert.Equal("AB12CD34", nota.CodigoVerificacao);
             Assert.Equal(new DateTime(2026, 12, 10, 10, 30, 0), nota.DataEmissao);
-            Assert.Equal(1500m, nota.ValoresNfse.ValorLiquidoNfse);
+            Assert.Equal(1482.36m, nota.ValoresNfse.ValorLiquidoNfse);
             Assert.Equal("SC", nota.EnderecoPrestadorServico.Uf);
             Assert.Equal("89800000", nota.EnderecoPrestadorServico.Cep);
             Assert.Equal("SC", nota.OrgaoGerador.Uf);
@@ -96,6 +96,7 @@ namespace tests
             Assert.Equal("12345678909", declaracao.Tomador.IdentificacaoTomador.CpfCnpj.Item);
             Assert.Equal("PR", declaracao.Tomador.Endereco.Uf);
             Assert.Equal("maria@exemplo.com.br", declaracao.Tomador.Contato.Email);
+            Assert.Equal("4933001122", declaracao.Tomador.Contato.Telefone);
             Assert.Equal(1, declaracao.OptanteSimplesNacional);
         }
 
