@@ -183,14 +183,11 @@ namespace plugins
                     foreach (XmlNode notaCanc in mensagemRetorno)
                     {
                         retornoWebservice = retornoWebservice + "<MensagemRetorno>"
-                        + "<Codigo>" + notaCanc.ChildNodes.Item(0).InnerText + "</Codigo>"
-                        + "<Mensagem>" + notaCanc.ChildNodes.Item(1).InnerText + "</Mensagem>";
+                        + "<Codigo>" + notaCanc.ChildNodes.Item(0).InnerXml + "</Codigo>"
+                        + "<Mensagem>" + notaCanc.ChildNodes.Item(1).InnerXml + "</Mensagem>";
 
-                        // This decides on the first Correcao in the whole reply, not the one
-                        // inside the current message. When that first one exists and is not empty,
-                        // every message reads its own third child. A message with only two
-                        // children then throws, and the catch answers E99.
-                        if (correcaoMsg == null || correcaoMsg.Count == 0 || correcaoMsg[0].InnerText == "")
+                        // Each message decides on its own third child, its Correcao.
+                        if (notaCanc.ChildNodes.Count < 3 || notaCanc.ChildNodes.Item(2).InnerText == "")
                         {
                             // The host system needs a Correcao element in every message, so a
                             // fixed text is put in when none can be taken from the reply.
@@ -198,7 +195,7 @@ namespace plugins
                         }
                         else
                         {
-                            retornoWebservice += "<Correcao>" + notaCanc.ChildNodes.Item(2).InnerText + "</Correcao>";
+                            retornoWebservice += "<Correcao>" + notaCanc.ChildNodes.Item(2).InnerXml + "</Correcao>";
                         }
                         retornoWebservice += "</MensagemRetorno>";
                     }
@@ -290,9 +287,9 @@ namespace plugins
                 xmlPrefeitura.LoadXml(retornoWebservice);
                 datanota = xmlPrefeitura.GetElementsByTagName("DataEmissao", "*");
                 anoemissao = xmlPrefeitura.GetElementsByTagName("Competencia", "*");
-                // "Numero" matches every element of that name anywhere in the reply, including the
-                // one inside IdentificacaoRps. [0] is the first in document order.
-                numeronota = xmlPrefeitura.GetElementsByTagName("Numero", "*");
+                // Only the Numero of an InfNfse is an invoice number. The one inside
+                // IdentificacaoRps, which error messages of a batch carry too, is not taken.
+                numeronota = xmlPrefeitura.SelectNodes("//*[local-name()='InfNfse']/*[local-name()='Numero']");
                 codverificacao = xmlPrefeitura.GetElementsByTagName("CodigoVerificacao", "*");
 				identificacaorps = xmlPrefeitura.GetElementsByTagName("IdentificacaoRps","*");
 				
@@ -306,9 +303,9 @@ namespace plugins
                 string mensagemretorno = "";
                 string situacao = "";
 
-                // Only the first invoice found is reported. CodigoVerificacao and DataEmissao are
-                // read by index 0 with no count check, so if either is missing the catch answers
-                // Situacao 1.
+                // Only the first invoice found is reported. CodigoVerificacao, DataEmissao and
+                // Competencia are read by index 0 with no count check, so if one is missing the
+                // catch answers Situacao 1.
                 if (numeronota != null && numeronota.Count > 0)
                 {
 					/* Monta XML de retorno */
@@ -333,7 +330,7 @@ namespace plugins
 					"<DataEmissao>" + datanota[0].InnerText + "</DataEmissao>" + /* Repete a mesma do RPS */
 					"<Status>1</Status>" + // Normal (não cancelada)
 					"</Rps>" +
-					"<Competencia>" + datanota[0].InnerText + "</Competencia>" +
+					"<Competencia>" + anoemissao[0].InnerText + "</Competencia>" +
 					"</InfDeclaracaoPrestacaoServico>" +
 					"</DeclaracaoPrestacaoServico>" +
 					"</InfNfse>" +
@@ -344,10 +341,10 @@ namespace plugins
                 }
                 else
                 {
-                    if ((numeronota == null || numeronota.Count == 0))
+                    if (xmlPrefeitura.GetElementsByTagName("Mensagem", "*").Count > 0)
                     {
-                        // This branch is reached only when the reply has no "Numero" element at
-                        // all.
+                        // This branch is reached when the reply carries messages. With neither an
+                        // invoice nor a message the batch is not processed yet (else below).
                         mensagemRetorno = xmlPrefeitura.GetElementsByTagName("MensagemRetorno", "*");
 
                         // An empty message list gets a fixed E999 message. The loop below may
@@ -376,7 +373,7 @@ namespace plugins
                             // in when the reply has none.
                             if (codigoMsg.Count != 0)  /* sempre coloca código para evitar crash */
                             {
-                                mensagemretorno += "<Codigo>" + codigoMsg[con].InnerText + "</Codigo>";
+                                mensagemretorno += "<Codigo>" + codigoMsg[con].InnerXml + "</Codigo>";
                             }
                             else
                             {
@@ -384,16 +381,14 @@ namespace plugins
                             }
                             if (mensagemMsg.Count != 0)
                             {
-                                mensagemretorno += "<Mensagem>" + mensagemMsg[con].InnerText + "</Mensagem>";
+                                mensagemretorno += "<Mensagem>" + mensagemMsg[con].InnerXml + "</Mensagem>";
                             }
                             if (correcaoMsg.Count != 0)
                             {
-                                mensagemretorno += "<Correcao>" + correcaoMsg[con].InnerText + "</Correcao>";
+                                mensagemretorno += "<Correcao>" + correcaoMsg[con].InnerXml + "</Correcao>";
                             }
                             mensagemretorno += "</MensagemRetorno>";
-                            // Situacao 3 means processed with errors. It stays empty when there
-                            // are no Mensagem elements, and in that case the reply below carries
-                            // an empty Situacao.
+                            // Situacao 3 means processed with errors.
                             situacao = "3";
                             Log.WriteLine("RESP " + mensagemretorno);
                         }
@@ -589,11 +584,11 @@ namespace plugins
                     foreach (XmlNode notaCanc2 in mensagemRetorno)
                     {
                         retornoWebservice = retornoWebservice + "<MensagemRetorno><Codigo>"
-                        + notaCanc2.ChildNodes.Item(0).InnerText
+                        + notaCanc2.ChildNodes.Item(0).InnerXml
                         + "</Codigo><Mensagem>"
-                        + notaCanc2.ChildNodes.Item(1).InnerText
+                        + notaCanc2.ChildNodes.Item(1).InnerXml
                         + "</Mensagem><Correcao>"
-                        + notaCanc2.ChildNodes.Item(2).InnerText
+                        + notaCanc2.ChildNodes.Item(2).InnerXml
                         + "</Correcao></MensagemRetorno>";
                     }
                     resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + retornoWebservice + "</ListaMensagemRetorno></CancelarNfseResposta>";
@@ -1359,7 +1354,7 @@ namespace plugins
                 destsrv.IssRetido = origsrv.IssRetido;
             }
             destsrv.ResponsavelRetencaoSpecified = false;
-            destsrv.ItemListaServico = (origsrv.ItemListaServico).ToString();
+            destsrv.ItemListaServico = (origsrv.ItemListaServico).ToString().Substring(4, 2) + "." + (origsrv.ItemListaServico).ToString().Substring(6, 2); /* Item0107 -> 01.07 */
             destsrv.CodigoCnaeSpecified = origsrv.CodigoCnaeSpecified;
             destsrv.CodigoCnae = origsrv.CodigoCnae;
             destsrv.CodigoTributacaoMunicipio = origsrv.CodigoTributacaoMunicipio;
@@ -1446,11 +1441,11 @@ namespace plugins
 
             foreach (XmlNode notaNode in mensagemRetorno)
             {
-                string codigo = notaNode.ChildNodes.Item(0) != null ? notaNode.ChildNodes.Item(0).InnerText : "";
-                string mensagem = notaNode.ChildNodes.Item(1) != null ? notaNode.ChildNodes.Item(1).InnerText : "";
+                string codigo = notaNode.ChildNodes.Item(0) != null ? notaNode.ChildNodes.Item(0).InnerXml : "";
+                string mensagem = notaNode.ChildNodes.Item(1) != null ? notaNode.ChildNodes.Item(1).InnerXml : "";
 
 
-                string correcao = notaNode.ChildNodes.Item(2) != null ? notaNode.ChildNodes.Item(2).InnerText : "";
+                string correcao = notaNode.ChildNodes.Item(2) != null ? notaNode.ChildNodes.Item(2).InnerXml : "";
                 // An empty correction gets a fixed text, and an empty message then repeats the
                 // correction, so neither element ever goes out empty.
                 if (correcao.Equals("")) correcao = "Verificar mensagem de erro e realizar a correção";

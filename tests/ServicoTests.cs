@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using nfsecomum;
@@ -25,12 +26,42 @@ namespace tests
 
         public ServicoTests()
         {
-            TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
-            livre.Start();
-            url = "http://localhost:" + ((IPEndPoint)livre.LocalEndpoint).Port + "/fentavex/servlet";
-            livre.Stop();
+            url = UrlLivre();
             servidor = new servidor.Servidor(url + "/");
             new Thread(servidor.Executa) { IsBackground = true }.Start();
+        }
+
+        private static string UrlLivre()
+        {
+            TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
+            livre.Start();
+            string url = "http://localhost:" + ((IPEndPoint)livre.LocalEndpoint).Port + "/fentavex/servlet";
+            livre.Stop();
+            return url;
+        }
+
+        /// <summary>
+        /// Answers one call with a reply of the city's service that the stand-in never gives, in
+        /// the SOAP envelope the service clients read.
+        /// </summary>
+        private static string UmaResposta(string operacao, string resposta)
+        {
+            string urlResposta = UrlLivre();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(urlResposta + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                HttpListenerContext contexto = listener.GetContext();
+                new StreamReader(contexto.Request.InputStream).ReadToEnd();
+                XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/", servico = "http://www.e-nfs.com.br";
+                byte[] corpo = Encoding.UTF8.GetBytes(new XElement(soap + "Envelope", new XElement(soap + "Body",
+                    new XElement(servico + ("A24_" + operacao + ".ExecuteResponse"), new XElement(servico + "Outputxml", resposta)))).ToString(SaveOptions.DisableFormatting));
+                contexto.Response.ContentType = "text/xml; charset=utf-8";
+                contexto.Response.OutputStream.Write(corpo, 0, corpo.Length);
+                contexto.Response.Close();
+            }) { IsBackground = true }.Start();
+            return urlResposta;
         }
 
         public void Dispose()
@@ -134,6 +165,14 @@ namespace tests
             Assert.Equal("E4", Valor(desconhecido, "Codigo"));
             Assert.Contains("99", Valor(desconhecido, "Mensagem"));
             Assert.Equal("Informe o protocolo recebido no envio do lote.", Valor(desconhecido, "Correcao"));
+
+            plugin.BeltaroConsultarLoteRps(envio, UmaResposta("ConsultarLoteRps", "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao>"
+                + "<ListaMensagemRetornoLote><MensagemRetorno><IdentificacaoRps><Numero>101</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps>"
+                + "<Codigo>E160</Codigo><Mensagem>Alíquota do ISS inválida.</Mensagem></MensagemRetorno></ListaMensagemRetornoLote></ConsultarLoteRpsResposta>"), null, ref resposta);
+            XElement comErros = Xml(resposta);
+            Assert.Equal("3", Valor(comErros, "Situacao"));
+            Assert.Equal("E160", Valor(comErros, "Codigo"));
+            Assert.Equal("Alíquota do ISS inválida.", Valor(comErros, "Mensagem"));
         }
 
         [Fact]
