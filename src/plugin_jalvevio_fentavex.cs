@@ -180,14 +180,14 @@ namespace plugins
                     // Each MensagemRetorno is assumed to hold Codigo, Mensagem and Correcao as its
                     // first three child nodes, in that order. Whitespace or comment nodes between
                     // them would shift the indexes.
-                    foreach (XmlNode notaCanc in mensagemRetorno)
+                    foreach (XmlNode mensagem in mensagemRetorno)
                     {
                         retornoWebservice = retornoWebservice + "<MensagemRetorno>"
-                        + "<Codigo>" + notaCanc.ChildNodes.Item(0).InnerXml + "</Codigo>"
-                        + "<Mensagem>" + notaCanc.ChildNodes.Item(1).InnerXml + "</Mensagem>";
+                        + "<Codigo>" + mensagem.ChildNodes.Item(0).InnerXml + "</Codigo>"
+                        + "<Mensagem>" + mensagem.ChildNodes.Item(1).InnerXml + "</Mensagem>";
 
                         // Each message decides on its own third child, its Correcao.
-                        if (notaCanc.ChildNodes.Count < 3 || notaCanc.ChildNodes.Item(2).InnerText == "")
+                        if (mensagem.ChildNodes.Count < 3 || mensagem.ChildNodes.Item(2).InnerText == "")
                         {
                             // The host system needs a Correcao element in every message, so a
                             // fixed text is put in when none can be taken from the reply.
@@ -195,7 +195,7 @@ namespace plugins
                         }
                         else
                         {
-                            retornoWebservice += "<Correcao>" + notaCanc.ChildNodes.Item(2).InnerXml + "</Correcao>";
+                            retornoWebservice += "<Correcao>" + mensagem.ChildNodes.Item(2).InnerXml + "</Correcao>";
                         }
                         retornoWebservice += "</MensagemRetorno>";
                     }
@@ -277,27 +277,27 @@ namespace plugins
                 XmlDocument xmlPrefeitura = new XmlDocument();
                 XmlNodeList mensagemRetorno = null;
                 XmlNodeList datanota = null;
-                XmlNodeList anoemissao = null;
+                XmlNodeList competencia = null;
                 XmlNodeList numeronota = null;
                 XmlNodeList codverificacao = null;
 				XmlNodeList identificacaorps=null;
 
-				string paaux = "";
+				string numerorps = "";
 
                 xmlPrefeitura.LoadXml(retornoWebservice);
                 datanota = xmlPrefeitura.GetElementsByTagName("DataEmissao", "*");
-                anoemissao = xmlPrefeitura.GetElementsByTagName("Competencia", "*");
+                competencia = xmlPrefeitura.GetElementsByTagName("Competencia", "*");
                 // Only the Numero of an InfNfse is an invoice number. The one inside
                 // IdentificacaoRps, which error messages of a batch carry too, is not taken.
                 numeronota = xmlPrefeitura.SelectNodes("//*[local-name()='InfNfse']/*[local-name()='Numero']");
                 codverificacao = xmlPrefeitura.GetElementsByTagName("CodigoVerificacao", "*");
 				identificacaorps = xmlPrefeitura.GetElementsByTagName("IdentificacaoRps","*");
 				
-				// paaux holds the first child of the first IdentificacaoRps in the reply, the RPS of
+				// numerorps holds the first child of the first IdentificacaoRps in the reply, the RPS of
 				// the first invoice reported below. With no IdentificacaoRps it stays "".
 				foreach(XmlNode rps in identificacaorps)
 				{
-					paaux = rps.ChildNodes.Item(0).InnerText;
+					numerorps = rps.ChildNodes.Item(0).InnerText;
 					break;
 				}
                 string mensagemretorno = "";
@@ -323,14 +323,14 @@ namespace plugins
 					"<InfDeclaracaoPrestacaoServico>" +
 					"<Rps>" +
 					"<IdentificacaoRps>" +
-					"<Numero>" + paaux + "</Numero>" +
+					"<Numero>" + numerorps + "</Numero>" +
 					"<Serie>xx</Serie>" +  /* Serie é fixa: 'xx' */
 					"<Tipo>1</Tipo>" + /* Tipo eh fixo: 1 */
 					"</IdentificacaoRps>" +
 					"<DataEmissao>" + datanota[0].InnerText + "</DataEmissao>" + /* Repete a mesma do RPS */
 					"<Status>1</Status>" + // Normal (não cancelada)
 					"</Rps>" +
-					"<Competencia>" + anoemissao[0].InnerText + "</Competencia>" +
+					"<Competencia>" + competencia[0].InnerText + "</Competencia>" +
 					"</InfDeclaracaoPrestacaoServico>" +
 					"</DeclaracaoPrestacaoServico>" +
 					"</InfNfse>" +
@@ -581,14 +581,14 @@ namespace plugins
                     // Each message must have at least three child nodes, in the order Codigo,
                     // Mensagem, Correcao. Fewer children throw, and the catch answers with an E99
                     // message.
-                    foreach (XmlNode notaCanc2 in mensagemRetorno)
+                    foreach (XmlNode mensagem in mensagemRetorno)
                     {
                         retornoWebservice = retornoWebservice + "<MensagemRetorno><Codigo>"
-                        + notaCanc2.ChildNodes.Item(0).InnerXml
+                        + mensagem.ChildNodes.Item(0).InnerXml
                         + "</Codigo><Mensagem>"
-                        + notaCanc2.ChildNodes.Item(1).InnerXml
+                        + mensagem.ChildNodes.Item(1).InnerXml
                         + "</Mensagem><Correcao>"
-                        + notaCanc2.ChildNodes.Item(2).InnerXml
+                        + mensagem.ChildNodes.Item(2).InnerXml
                         + "</Correcao></MensagemRetorno>";
                     }
                     resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + retornoWebservice + "</ListaMensagemRetorno></CancelarNfseResposta>";
@@ -1215,8 +1215,8 @@ namespace plugins
                 compnfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
 
                 nfse_jalvevio_fentavex.tcInfNfse respinfnota = respnota.CompNfse[0].Nfse.InfNfse;
-                nfsetipos.tcInfNfse originfnota = compnfse[0].Nfse.InfNfse;
-                ConverteNfse(respinfnota, originfnota);
+                nfsetipos.tcInfNfse destinfnota = compnfse[0].Nfse.InfNfse;
+                ConverteNfse(respinfnota, destinfnota);
 
                 ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = compnfse;
             }
@@ -1384,17 +1384,17 @@ namespace plugins
                 destdps.Tomador.RazaoSocial = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.RazaoSocial;
                 if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.Item != null)
                 {
-                    nfse_jalvevio_fentavex.tcEndereco tmpLog = new nfse_jalvevio_fentavex.tcEndereco();
-                    tmpLog = (nfse_jalvevio_fentavex.tcEndereco)nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.Item;
+                    nfse_jalvevio_fentavex.tcEndereco origend = new nfse_jalvevio_fentavex.tcEndereco();
+                    origend = (nfse_jalvevio_fentavex.tcEndereco)nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.Item;
                     destdps.Tomador.Endereco = new nfsetipos.tcEndereco();
-                    destdps.Tomador.Endereco.Endereco = tmpLog.Endereco;
-                    destdps.Tomador.Endereco.Numero = tmpLog.Numero;
-                    destdps.Tomador.Endereco.Complemento = tmpLog.Complemento;
-                    destdps.Tomador.Endereco.Bairro = tmpLog.Bairro;
-                    destdps.Tomador.Endereco.CodigoMunicipio = tmpLog.CodigoMunicipio;
-                    destdps.Tomador.Endereco.Uf = SelecionaUF(tmpLog.Uf);
+                    destdps.Tomador.Endereco.Endereco = origend.Endereco;
+                    destdps.Tomador.Endereco.Numero = origend.Numero;
+                    destdps.Tomador.Endereco.Complemento = origend.Complemento;
+                    destdps.Tomador.Endereco.Bairro = origend.Bairro;
+                    destdps.Tomador.Endereco.CodigoMunicipio = origend.CodigoMunicipio;
+                    destdps.Tomador.Endereco.Uf = SelecionaUF(origend.Uf);
                     destdps.Tomador.Endereco.CodigoPaisSpecified = false;
-                    destdps.Tomador.Endereco.Cep = tmpLog.Cep;
+                    destdps.Tomador.Endereco.Cep = origend.Cep;
                 }
                 if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.Contato != null)
                 {
@@ -1496,7 +1496,7 @@ namespace plugins
             XmlNodeList identificacaorps = x.GetElementsByTagName("IdentificacaoRps", "*");
             XmlNodeList infdps = x.GetElementsByTagName("InfDeclaracaoPrestacaoServico", "*");
             XmlNodeList optSimpl = x.GetElementsByTagName("OptanteSimplesNacional", "*");
-			XmlNodeList munsubst=x.GetElementsByTagName("NfseSubstituida","*");
+			XmlNodeList nfsesubstituida=x.GetElementsByTagName("NfseSubstituida","*");
 
 			// IdentificacaoRps is read by position: child 0 is the number, child 1 the series,
 			// child 2 the type. Empty values below become "0", "0" and "1".
@@ -1510,7 +1510,7 @@ namespace plugins
             string incentivoFiscal = "2";
 
             XmlNodeList datanota = x.GetElementsByTagName("DataEmissao", "*");
-            XmlNodeList anoemissao = x.GetElementsByTagName("Competencia", "*");
+            XmlNodeList competencia = x.GetElementsByTagName("Competencia", "*");
             XmlNodeList codverificacao = x.GetElementsByTagName("CodigoVerificacao", "*");
             // Dates missing from the reply default to the current local time.
             DateTime datanotaaux = DateTime.Now;
@@ -1528,9 +1528,9 @@ namespace plugins
                 // This depends on the element order in the reply.
                 infdpsaux = Convert.ToDateTime(infdps[0].ChildNodes[1].InnerText); //campo de emissão
             }
-			if(anoemissao != null && anoemissao.Count > 0)
+			if(competencia != null && competencia.Count > 0)
 			{
-				compaux = Convert.ToDateTime(anoemissao[0].InnerText);
+				compaux = Convert.ToDateTime(competencia[0].InnerText);
 			}
 
             string retorno = "<CompNfse><Nfse versao=\"2.00\"><InfNfse><Numero>"
@@ -1540,10 +1540,10 @@ namespace plugins
                 + datanotaaux.ToString("yyyy-MM-ddTHH:mm:ss").Replace(" ", "T")
                 + "</DataEmissao>";
 
-            if(munsubst!=null&&munsubst.Count>0)
+            if(nfsesubstituida!=null&&nfsesubstituida.Count>0)
             {
                 string strNumASub = "";
-                strNumASub = VerificaNumeroNfseParam(cnpj, munsubst[0].InnerText);
+                strNumASub = VerificaNumeroNfseParam(cnpj, nfsesubstituida[0].InnerText);
                 retorno = retorno + "<NfseSubstituida>" + strNumASub + "</NfseSubstituida>";
             }
 
