@@ -82,7 +82,7 @@ namespace plugins
             Log.WriteLine("ENVIO assinado\r\n" + xml);
             // Validates the signed document against the local schema file. Validation runs after
             // signing, so the schema must accept the Signature element.
-            ValidadorXml.ValidaXML("http://www.abrasf.org.br/nfse.xsd", "nfse_jalvevio_fentavex.xsd", xmlAssinado);
+            ValidadorXml.ValidaXML(NAMESPACE, "nfse_jalvevio_fentavex.xsd", xmlAssinado);
 
             xmlStream = new MemoryStream(512000);
             b = System.Text.Encoding.UTF8.GetBytes(xml);
@@ -248,7 +248,7 @@ namespace plugins
 
             // Batch queries are not signed, so the unsigned serialized text is validated and sent
             // as it is.
-            ValidadorXml.ValidaXML("http://www.abrasf.org.br/nfse.xsd", "nfse_jalvevio_fentavex.xsd", xmlAssinado);
+            ValidadorXml.ValidaXML(NAMESPACE, "nfse_jalvevio_fentavex.xsd", xmlAssinado);
 
             xmlStream = new MemoryStream(512000);
             b = System.Text.Encoding.UTF8.GetBytes(xml);
@@ -437,7 +437,7 @@ namespace plugins
             XmlDocument xmlAssinado = new XmlDocument();
             xmlAssinado.LoadXml(xml);
 
-            ValidadorXml.ValidaXML("http://www.abrasf.org.br/nfse.xsd", "nfse_jalvevio_fentavex.xsd", xmlAssinado);
+            ValidadorXml.ValidaXML(NAMESPACE, "nfse_jalvevio_fentavex.xsd", xmlAssinado);
 
             xmlStream = new MemoryStream(512000);
             b = System.Text.Encoding.UTF8.GetBytes(xml);
@@ -522,7 +522,7 @@ namespace plugins
             Log.WriteLine("ENVIO assinado\r\n" + xml);
             // Validation runs on xmlAssinado. Without a certificate, that is the same unsigned
             // document that gets sent.
-            ValidadorXml.ValidaXML("http://www.abrasf.org.br/nfse.xsd", "nfse_jalvevio_fentavex.xsd", xmlAssinado);
+            ValidadorXml.ValidaXML(NAMESPACE, "nfse_jalvevio_fentavex.xsd", xmlAssinado);
 
             xmlStream = new MemoryStream(512000);
             b = System.Text.Encoding.UTF8.GetBytes(xml);
@@ -557,7 +557,6 @@ namespace plugins
                 // The CNPJ echoed back is taken from the request, not from the reply. It is always
                 // put in a <Cnpj> element, even when the request held a CPF.
                 string strCnpj = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
-                string rcancel = retornoWebservice;
 
                 if (notaCanc != null && notaCanc.Count > 0)
                 {
@@ -1384,8 +1383,7 @@ namespace plugins
                 destdps.Tomador.RazaoSocial = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.RazaoSocial;
                 if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.Item != null)
                 {
-                    nfse_jalvevio_fentavex.tcEndereco origend = new nfse_jalvevio_fentavex.tcEndereco();
-                    origend = (nfse_jalvevio_fentavex.tcEndereco)nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.Item;
+                    nfse_jalvevio_fentavex.tcEndereco origend = (nfse_jalvevio_fentavex.tcEndereco)nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.TomadorServico.Item;
                     destdps.Tomador.Endereco = new nfsetipos.tcEndereco();
                     destdps.Tomador.Endereco.Endereco = origend.Endereco;
                     destdps.Tomador.Endereco.Numero = origend.Numero;
@@ -1503,8 +1501,7 @@ namespace plugins
 			string numeroaux = (identificacaorps!=null&&identificacaorps.Count>0)?identificacaorps[0].ChildNodes[0].InnerText:"";
             string serierps = (identificacaorps != null && identificacaorps.Count > 0) ? identificacaorps[0].ChildNodes[1].InnerText : "";
             string tipo = (identificacaorps != null && identificacaorps.Count > 0) ? identificacaorps[0].ChildNodes[2].InnerText : "";
-            string strNumNota = "";
-            strNumNota = VerificaNumeroNfseParam(cnpj, numnota[0].InnerText);
+            string strNumNota = VerificaNumeroNfseParam(cnpj, numnota[0].InnerText);
 
             // IncentivoFiscal is always reported as 2 and is not read from the reply.
             string incentivoFiscal = "2";
@@ -1542,8 +1539,7 @@ namespace plugins
 
             if(nfsesubstituida!=null&&nfsesubstituida.Count>0)
             {
-                string strNumASub = "";
-                strNumASub = VerificaNumeroNfseParam(cnpj, nfsesubstituida[0].InnerText);
+                string strNumASub = VerificaNumeroNfseParam(cnpj, nfsesubstituida[0].InnerText);
                 retorno = retorno + "<NfseSubstituida>" + strNumASub + "</NfseSubstituida>";
             }
 
