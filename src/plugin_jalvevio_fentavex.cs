@@ -547,9 +547,9 @@ namespace plugins
             {
                 // The same XmlDocument is reused. LoadXml replaces its content with the reply.
                 xmlAssinado.LoadXml(retornoWebservice);
-                // These lookups use no namespace argument, so they match only elements with no
-                // namespace. A reply in the ABRASF default namespace matches nothing here and
-                // falls through to the MensagemRetorno branch.
+                // These lookups use no namespace argument, so they match by qualified name:
+                // unprefixed elements match in any namespace, while a reply with prefixed names
+                // matches nothing here and falls through to the MensagemRetorno branch.
                 XmlNodeList notaCanc = xmlAssinado.GetElementsByTagName("Numero");
                 XmlNodeList dataCanc = xmlAssinado.GetElementsByTagName("DataHora");
                 XmlNodeList inscMunic = xmlAssinado.GetElementsByTagName("InscricaoMunicipal");
